@@ -14,7 +14,7 @@ namespace CloudDataRecoveryService.Helpers
             get
             {
                 string FILE_FLAG_BACKUP_LAST_ERROR = "FLAG_FILE_BACKUP_LAST_ERROR";
-                return Path.GetDirectoryName(System.Environment.CommandLine.Replace("\"", "")) + FILE_FLAG_BACKUP_LAST_ERROR;
+                return Path.GetDirectoryName(System.Environment.CommandLine.Replace("\"", "")) + "\\" + FILE_FLAG_BACKUP_LAST_ERROR;
             }
         }
 

@@ -1,5 +1,4 @@
 using CloudDataRecoveryService.Common;
-using CloudDataRecoveryService.Data.Stores;
 using CloudDataRecoveryService.Helpers;
 using Serilog;
 using System;
