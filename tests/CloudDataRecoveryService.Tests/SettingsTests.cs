@@ -120,6 +120,7 @@ namespace CloudDataRecoveryService.Tests
         {
             LastServiceBackupErrorHelper.GenerateLastError("boom");
             Assert.True(LastServiceBackupErrorHelper.ExistsLastError());
+            Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(Environment.CommandLine.Replace("\"", "")), "FLAG_FILE_BACKUP_LAST_ERROR")));
             LastServiceBackupErrorHelper.ClearLastError();
             Assert.False(LastServiceBackupErrorHelper.ExistsLastError());
         }

@@ -1,0 +1,40 @@
+using CloudDataRecoveryService.Common;
+using CloudDataRecoveryService.Helpers;
+using System;
+using System.Diagnostics;
+using System.Reflection;
+using System.Threading;
+using Xunit;
+
+namespace CloudDataRecoveryService.Tests
+{
+    public class ServiceTests : IDisposable
+    {
+        private readonly TestSettings settings = new TestSettings();
+
+        public void Dispose() => settings.Dispose();
+
+        [Fact]
+        public void ScheduledRunEndsAtTheRefusedLicenceAndPreparesTheOtherApplication()
+        {
+            LastServiceBackupErrorHelper.ClearLastError();
+            var service = new CloudDataRecoveryService();
+            var timerField = typeof(CloudDataRecoveryService).GetField("timer", BindingFlags.NonPublic | BindingFlags.Instance);
+            typeof(CloudDataRecoveryService).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { new string[0] });
+
+            var timer = (TimerExtended)timerField.GetValue(service);
+            Assert.Equal(settings.HotelLicense, timer.LicenseNumber);
+            Assert.Equal(15000, timer.Interval);
+
+            var stopwatch = Stopwatch.StartNew();
+            while ((timerField.GetValue(service) as TimerExtended)?.LicenseNumber != settings.RetailLicense && stopwatch.Elapsed.TotalSeconds < 60)
+                Thread.Sleep(500);
+            typeof(CloudDataRecoveryService).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
+
+            Assert.Equal(settings.RetailLicense, ((TimerExtended)timerField.GetValue(service)).LicenseNumber);
+            Assert.True(LastServiceBackupErrorHelper.ExistsLastError());
+            Assert.Equal(DateTime.Now.Date.AddDays(1) + new TimeSpan(3, 0, 0), settings.Stored(settings.HotelLicense).NextBackupDateTimeUtc.Value.ToLocalTime());
+            Assert.True(settings.Stored(settings.RetailLicense).NextBackupDateTimeUtc < DateTime.UtcNow);
+        }
+    }
+}
