@@ -6,6 +6,7 @@ set -e
 cd "$(dirname "$0")"
 ROOT="$(pwd)"
 export MONO_IOMAP=all
+command -v mono >/dev/null || { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete; }
 dotnet build src/CloudDataRecoveryService -v q -nologo -clp:ErrorsOnly
 source setup-firebird.sh
 source stubs/start-standins.sh

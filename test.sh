@@ -3,6 +3,7 @@
 set -e
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
+command -v mono >/dev/null || { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete; }
 source setup-firebird.sh
 source stubs/start-standins.sh
 trap stop_standins EXIT
