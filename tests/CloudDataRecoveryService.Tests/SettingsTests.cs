@@ -118,9 +118,11 @@ namespace CloudDataRecoveryService.Tests
         [Fact]
         public void LastErrorFlagIsWrittenFoundAndCleared()
         {
-            LastServiceBackupErrorHelper.GenerateLastError("boom");
+            string error = Guid.NewGuid().ToString();
+            string flag = Path.Combine(Path.GetDirectoryName(Environment.CommandLine.Replace("\"", "")), "FLAG_FILE_BACKUP_LAST_ERROR");
+            LastServiceBackupErrorHelper.GenerateLastError(error);
             Assert.True(LastServiceBackupErrorHelper.ExistsLastError());
-            Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(Environment.CommandLine.Replace("\"", "")), "FLAG_FILE_BACKUP_LAST_ERROR")));
+            Assert.Equal(error, File.ReadAllText(flag));
             LastServiceBackupErrorHelper.ClearLastError();
             Assert.False(LastServiceBackupErrorHelper.ExistsLastError());
         }
