@@ -42,11 +42,6 @@ namespace CloudDataRecoveryService.Tests
             }
         }
 
-        private List<CloudDataRecoveryBackupItem> backups(string license)
-        {
-            return new NotificationHubHelper(settings.Model.ApiKey, license).GetCloudDataRecoveryBackups(null).Response.OrderBy(x => x.Id).ToList();
-        }
-
         private static string[] zipEntries(RestoreLevelModel level)
         {
             using (var client = new WebClient())
@@ -63,7 +58,7 @@ namespace CloudDataRecoveryService.Tests
             execute("H_ROMA", "UPDATE CAMERE SET NOTE = @p0 WHERE ID = 1", marker);
             await TestSettings.CallPrivate(helper, "BackupHotelAsynch", 1);
 
-            var list = backups(settings.HotelLicense);
+            var list = settings.Backups(settings.HotelLicense);
             Assert.Equal(new[] { 0, 1 }, list.Select(x => x.Level));
             Assert.All(list, x => Assert.Equal(hotelAliases, x.DatabaseList.Select(d => d.Alias)));
             Assert.Empty(Directory.GetFileSystemEntries(settings.Model.WorkingSpaceDirectory));
@@ -89,7 +84,7 @@ namespace CloudDataRecoveryService.Tests
         {
             await TestSettings.CallPrivate(new DatabaseManagerHelper(settings.RetailLicense), "BackupRetailAsync", 0);
 
-            var backup = Assert.Single(backups(settings.RetailLicense));
+            var backup = Assert.Single(settings.Backups(settings.RetailLicense));
             Assert.Equal("SHOPAUTO", Assert.Single(backup.DatabaseList).Alias);
             var restoreFiles = new NotificationHubHelper(settings.Model.ApiKey, settings.RetailLicense).GetRestoreFiles(backup.Id).Response;
             Assert.Equal(new[] { "SHOPAUTO_0.NBK" }, zipEntries(restoreFiles.RestoreL0));

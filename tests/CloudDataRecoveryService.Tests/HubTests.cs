@@ -66,7 +66,7 @@ namespace CloudDataRecoveryService.Tests
             Assert.Equal(3, await Utils.CalculateKBUsed(settings.HotelLicense));
 
             var hub = new NotificationHubHelper(settings.Model.ApiKey, settings.HotelLicense);
-            int id = hub.GetCloudDataRecoveryBackups(null).Response.Single().Id;
+            int id = settings.Backups(settings.HotelLicense).Single().Id;
             using (var client = new WebClient())
                 Assert.Equal(bytes, client.DownloadData(hub.GetRestoreFiles(id).Response.RestoreL0.SasDownloadUri));
         }
@@ -76,7 +76,7 @@ namespace CloudDataRecoveryService.Tests
         {
             var helper = new DatabaseManagerHelper(settings.HotelLicense);
             await upload(helper, settings.HotelLicense + "_0_2.ZIP");
-            int id = new NotificationHubHelper(settings.Model.ApiKey, settings.HotelLicense).GetCloudDataRecoveryBackups(null).Response.Single().Id;
+            int id = settings.Backups(settings.HotelLicense).Single().Id;
 
             helper.DeleteBackups(new List<int>() { id });
             Assert.Null(helper.GetLastBackup().BackupL0);

@@ -1,8 +1,10 @@
 using CloudDataRecoveryService.Helpers;
+using CloudDataRecoveryService.Models;
 using CloudDataRecoveryService.Models.Customers;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 
@@ -66,6 +68,14 @@ namespace CloudDataRecoveryService.Tests
         }
 
         public ApplicationItem Stored(string license) => LocalDatabase.Get().Applications.Find(x => x.LicenseNumber == license);
+
+        /// <summary>
+        /// The licence's backups that the hub lists, oldest first.
+        /// </summary>
+        public List<CloudDataRecoveryBackupItem> Backups(string license)
+        {
+            return new NotificationHubHelper(Model.ApiKey, license).GetCloudDataRecoveryBackups(null).Response.OrderBy(x => x.Id).ToList();
+        }
 
         public static Task CallPrivate(object target, string name, params object[] args)
         {
