@@ -33,10 +33,10 @@ namespace CloudDataRecoveryService
             while (stopWatch.Elapsed < TimeSpan.FromSeconds(timeout))
             {
                 bool close = true;
+                // A stopped timer means OnElapsed is running a backup: wait until it clears the timer.
                 if (timer != null && !timer.Enabled)
                 {
                     close = false;
-                    break;
                 }
                 if (close)
                     break;
@@ -73,6 +73,13 @@ namespace CloudDataRecoveryService
                 .Where(x => x.NextBackupDateTimeUtc.HasValue && x.BackupType.Value != 0)
                 .OrderBy(x => x.NextBackupDateTimeUtc).FirstOrDefault();
 
+                // Likewise when no application has a next date and an active backup type.
+                if (nextAppItem == null)
+                {
+                    Stop();
+                    return;
+                }
+
                 buildTimer(nextAppItem.LicenseNumber, localDatabaseModel.ApiKey, nextAppItem.NextBackupDateTimeUtc.Value);
             }
             catch (Exception ex)
@@ -85,9 +92,10 @@ namespace CloudDataRecoveryService
         {
             timer = new Common.TimerExtended(licenseNumber, apiKey);
             // Example: a backup due 2 minutes ago gives -120000 ms, which becomes 15000. An
-            // overdue backup therefore runs 15 seconds from now.
+            // overdue backup therefore runs 15 seconds from now. The timer waits at most
+            // int.MaxValue ms (about 24.8 days), so a later backup runs after that wait.
             var interval = (NextBackupDateTimeUtc - DateTime.UtcNow);
-            int millisecondInterval = (int)interval.TotalMilliseconds;
+            int millisecondInterval = (int)Math.Min(interval.TotalMilliseconds, int.MaxValue);
             if (millisecondInterval < 0)
                 millisecondInterval = 15000;
             timer.Interval = millisecondInterval;
@@ -130,11 +138,14 @@ namespace CloudDataRecoveryService
 
             Log.Information("Timer service stopped license => " + timer.LicenseNumber + " ");
 
-            var backupHelper = new DatabaseManagerHelper(timer.LicenseNumber);
+            // Both read the settings, which can fail, so they are built inside the try.
+            DatabaseManagerHelper backupHelper = null;
             var response = new Helpers.BackupResult() { Success = false };
-            var notificationHubHelper = new NotificationHubHelper(timer.ApiKey, timer.LicenseNumber);
+            NotificationHubHelper notificationHubHelper = null;
             try
             {
+                backupHelper = new DatabaseManagerHelper(timer.LicenseNumber);
+                notificationHubHelper = new NotificationHubHelper(timer.ApiKey, timer.LicenseNumber);
                 response = await backupHelper.BackupAsync();
 
                 DateTime? nextBackupDateTimeUtc = response.NextBackupDateTimeUtc;

@@ -2,8 +2,10 @@ using CloudDataRecoveryService.Common;
 using CloudDataRecoveryService.Helpers;
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace CloudDataRecoveryService.Tests
@@ -35,6 +37,31 @@ namespace CloudDataRecoveryService.Tests
             Assert.True(LastServiceBackupErrorHelper.ExistsLastError());
             Assert.Equal(DateTime.Now.Date.AddDays(1) + new TimeSpan(3, 0, 0), settings.Stored(settings.HotelLicense).NextBackupDateTimeUtc.Value.ToLocalTime());
             Assert.True(settings.Stored(settings.RetailLicense).NextBackupDateTimeUtc < DateTime.UtcNow);
+        }
+
+        [Fact]
+        public void FarBackupWaitsTheLongestIntervalStopWaitsForARunningBackupAndUnreadableSettingsFailTheRun()
+        {
+            settings.Model.Applications.ForEach(x => x.NextBackupDateTimeUtc = DateTime.UtcNow.AddDays(30));
+            settings.Save();
+            var service = new CloudDataRecoveryService();
+            var timerField = typeof(CloudDataRecoveryService).GetField("timer", BindingFlags.NonPublic | BindingFlags.Instance);
+            typeof(CloudDataRecoveryService).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { new string[0] });
+            var timer = (TimerExtended)timerField.GetValue(service);
+            Assert.Equal(int.MaxValue, timer.Interval);
+
+            // OnElapsed stops the timer while the backup runs and clears it when the backup ends.
+            timer.Stop();
+            Task.Delay(3000).ContinueWith(_ => timerField.SetValue(service, null));
+            var stopwatch = Stopwatch.StartNew();
+            typeof(CloudDataRecoveryService).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
+            Assert.InRange(stopwatch.Elapsed.TotalSeconds, 3, 10);
+
+            LastServiceBackupErrorHelper.ClearLastError();
+            timerField.SetValue(service, new TimerExtended(settings.HotelLicense, settings.Model.ApiKey));
+            File.WriteAllText(LocalDatabase.LocalDatabaseFilename, "{\"Applications\":[{");
+            service.OnElapsed(null, null);
+            Assert.True(LastServiceBackupErrorHelper.ExistsLastError());
         }
     }
 }

@@ -36,7 +36,7 @@ namespace CloudDataRecoveryService.Tests
         }
 
         [Fact]
-        public void InsertOrUpdateKeepsFieldsThatAreNotCopiedAndDeleteRemoves()
+        public void InsertOrUpdateKeepsFieldsThatAreNotCopiedDeleteRemovesAndAPartlyWrittenFileIsKept()
         {
             LocalDatabase.InsertOrUpdateApplicationItem(App("L1", 1));
             var update = App("L1", 2, "Renamed");
@@ -52,6 +52,11 @@ namespace CloudDataRecoveryService.Tests
             LocalDatabase.InsertOrUpdateApplicationItem(App("L2", 1));
             LocalDatabase.Delete("L1");
             Assert.Equal("L2", Assert.Single(LocalDatabase.Get().Applications).LicenseNumber);
+
+            string partlyWritten = File.ReadAllText(file).Substring(0, 40);
+            File.WriteAllText(file, partlyWritten);
+            Assert.ThrowsAny<Exception>(() => LocalDatabase.InsertOrUpdateApplicationItem(App("L3", 1)));
+            Assert.Equal(partlyWritten, File.ReadAllText(file));
         }
 
         [Fact]

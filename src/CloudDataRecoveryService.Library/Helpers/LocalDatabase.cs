@@ -18,7 +18,8 @@ namespace CloudDataRecoveryService.Helpers
         public static string LocalDatabaseFilename = $"{defaultPath}\\LocalDb.json";
 
         /// <summary>
-        /// A missing or unreadable file gives an empty model, not an error.
+        /// A missing file gives an empty model. An unreadable one (locked or partly written)
+        /// throws, so that no caller writes an empty model over the stored applications.
         /// </summary>
         public static LocalDatabaseModel Get()
         {
@@ -28,7 +29,7 @@ namespace CloudDataRecoveryService.Helpers
                     Directory.CreateDirectory(defaultPath);
                 return JsonConvert.DeserializeObject<LocalDatabaseModel>(File.ReadAllText(LocalDatabaseFilename));
             }
-            catch
+            catch (FileNotFoundException)
             {
                 return new LocalDatabaseModel();
             }
