@@ -80,8 +80,16 @@ namespace CloudDataRecoveryService.Tests
         }
 
         [Fact]
-        public async Task RetailBackupDumpsShopauto()
+        public async Task RetailBackupDumpsShopautoAndAFailedDumpUploadsNothing()
         {
+            string binDirectory = settings.Model.FirebirdConfiguration.BinDirectory;
+            settings.Model.FirebirdConfiguration.BinDirectory = Path.Combine(settings.Folder, "missing") + "/";
+            settings.Save();
+            await Assert.ThrowsAnyAsync<Exception>(() => TestSettings.CallPrivate(new DatabaseManagerHelper(settings.RetailLicense), "BackupRetailAsync", 0));
+            Assert.Empty(settings.Backups(settings.RetailLicense));
+            settings.Model.FirebirdConfiguration.BinDirectory = binDirectory;
+            settings.Save();
+
             await TestSettings.CallPrivate(new DatabaseManagerHelper(settings.RetailLicense), "BackupRetailAsync", 0);
 
             var backup = Assert.Single(settings.Backups(settings.RetailLicense));

@@ -72,6 +72,15 @@ namespace CloudDataRecoveryService.Tests
         }
 
         [Fact]
+        public async Task RestoreThrowsWhenAChainCannotBeRebuilt()
+        {
+            var helper = new DatabaseManagerHelper(settings.HotelLicense);
+            await upload(helper, settings.HotelLicense + "_0_3.ZIP");
+            var ex = Assert.Throws<Exception>(() => helper.Restore(settings.Backups(settings.HotelLicense).Single().Id));
+            Assert.Contains("H_CFG", ex.Message);
+        }
+
+        [Fact]
         public async Task DeletedBackupIsGoneAndAnUnknownIdThrows()
         {
             var helper = new DatabaseManagerHelper(settings.HotelLicense);

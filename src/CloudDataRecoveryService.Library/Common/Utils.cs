@@ -59,7 +59,10 @@ namespace CloudDataRecoveryService.Common
             return apiResponse;
         }
 
-        public static void ProcessWaitForExit(string fileName, string arguments)
+        /// <summary>
+        /// Runs the program, waits for it and gives its exit code.
+        /// </summary>
+        public static int ProcessWaitForExit(string fileName, string arguments)
         {
             var startInfo = new ProcessStartInfo(fileName, arguments)
             {
@@ -67,7 +70,10 @@ namespace CloudDataRecoveryService.Common
                 CreateNoWindow = true
             };
             using (var process = Process.Start(startInfo))
+            {
                 process.WaitForExit();
+                return process.ExitCode;
+            }
         }
     }
 }

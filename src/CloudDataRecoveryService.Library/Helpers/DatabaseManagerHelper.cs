@@ -315,8 +315,8 @@ namespace CloudDataRecoveryService.Helpers
         }
         
         /// <summary>
-        /// Runs nbackup -b for one alias. Failures are only logged here, so the caller carries on
-        /// with the next database.
+        /// Runs nbackup -b for one alias. Failures are logged and rethrown, so the run fails and
+        /// uploads nothing.
         /// </summary>
         private void backupOnLocalHardDisk(string alias, int level, string backupFile)
         {
@@ -343,6 +343,7 @@ namespace CloudDataRecoveryService.Helpers
             catch (Exception ex)
             {
                 Log.Error("Error while backupOnLocalHardDisk {alias}: {ex}", alias, ex);
+                throw ex;
             }
         }
 
@@ -452,12 +453,13 @@ namespace CloudDataRecoveryService.Helpers
                     rebuildFirebirdDatabase(databaseFileIn, fileOut);
                 }
 
+                // read on registry the installation directory, before Firebird is stopped, so a
+                // failure here leaves it running
+                string installationDirectory = GetInstallPath();
+
                 // stop services
                 WindowsServiceHelper.Stop("FirebirdGuardianDefaultInstance", 15000);
                 System.Threading.Thread.Sleep(8000);
-
-                // read on registry the installation directory
-                string installationDirectory = GetInstallPath();
 
                 // The "R" prefix copies only SHOPAUTO.FDB into DB; other prefixes copy every alias
                 // into AZIENDE. Each failed copy is logged and the remaining copies continue.
@@ -512,8 +514,8 @@ namespace CloudDataRecoveryService.Helpers
         }
 
         /// <summary>
-        /// Runs nbackup -r to merge an NBK chain into one FDB. Errors are logged only, so the
-        /// caller is not told.
+        /// Runs nbackup -r to merge an NBK chain into one FDB. A non-zero exit code or any other
+        /// error is logged and rethrown, so the restore stops before Firebird is touched.
         /// </summary>
         private void rebuildFirebirdDatabase(List<string> nbkFilename, string fdbFilename)
         {
@@ -533,11 +535,13 @@ namespace CloudDataRecoveryService.Helpers
 
                 Log.Information(nBackupCommandFilename + " " + nBackupCommandParameters);
 
-                Utils.ProcessWaitForExit(nBackupCommandFilename, nBackupCommandParameters);
+                if (Utils.ProcessWaitForExit(nBackupCommandFilename, nBackupCommandParameters) != 0)
+                    throw new Exception($"Error on rebuildFirebirdDatabase({fdbFilename}) command => {nBackupCommandFilename} \"{nBackupCommandParameters}\"");
             }
             catch (Exception ex)
             {
                 Log.Error("Error while backupOnLocalHardDisk {fdbFilename}: {ex}", fdbFilename, ex);
+                throw ex;
             }
         }
 
@@ -555,7 +559,7 @@ namespace CloudDataRecoveryService.Helpers
             }
             catch (Exception ex)
             {
-                Log.Error("Error while deleting => {ex}", backupIds.ToString(), ex);
+                Log.Error("Error while deleting {backupIds} => {ex}", backupIds, ex);
                 throw ex;
             }
         }
