@@ -14,6 +14,8 @@ namespace CloudDataRecoveryService.Tests
     {
         private readonly TestSettings settings = new TestSettings();
 
+        private static readonly FieldInfo timerField = typeof(CloudDataRecoveryService).GetField("timer", BindingFlags.NonPublic | BindingFlags.Instance);
+
         public void Dispose() => settings.Dispose();
 
         [Fact]
@@ -21,8 +23,7 @@ namespace CloudDataRecoveryService.Tests
         {
             LastServiceBackupErrorHelper.ClearLastError();
             var service = new CloudDataRecoveryService();
-            var timerField = typeof(CloudDataRecoveryService).GetField("timer", BindingFlags.NonPublic | BindingFlags.Instance);
-            typeof(CloudDataRecoveryService).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { new string[0] });
+            TestSettings.CallPrivate(service, "OnStart", (object)new string[0]);
 
             var timer = (TimerExtended)timerField.GetValue(service);
             Assert.Equal(settings.HotelLicense, timer.LicenseNumber);
@@ -31,7 +32,7 @@ namespace CloudDataRecoveryService.Tests
             var stopwatch = Stopwatch.StartNew();
             while ((timerField.GetValue(service) as TimerExtended)?.LicenseNumber != settings.RetailLicense && stopwatch.Elapsed.TotalSeconds < 60)
                 Thread.Sleep(500);
-            typeof(CloudDataRecoveryService).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
+            TestSettings.CallPrivate(service, "OnStop");
 
             Assert.Equal(settings.RetailLicense, ((TimerExtended)timerField.GetValue(service)).LicenseNumber);
             Assert.True(LastServiceBackupErrorHelper.ExistsLastError());
@@ -45,8 +46,7 @@ namespace CloudDataRecoveryService.Tests
             settings.Model.Applications.ForEach(x => x.NextBackupDateTimeUtc = DateTime.UtcNow.AddDays(30));
             settings.Save();
             var service = new CloudDataRecoveryService();
-            var timerField = typeof(CloudDataRecoveryService).GetField("timer", BindingFlags.NonPublic | BindingFlags.Instance);
-            typeof(CloudDataRecoveryService).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { new string[0] });
+            TestSettings.CallPrivate(service, "OnStart", (object)new string[0]);
             var timer = (TimerExtended)timerField.GetValue(service);
             Assert.Equal(int.MaxValue, timer.Interval);
 
@@ -54,7 +54,7 @@ namespace CloudDataRecoveryService.Tests
             timer.Stop();
             Task.Delay(3000).ContinueWith(_ => timerField.SetValue(service, null));
             var stopwatch = Stopwatch.StartNew();
-            typeof(CloudDataRecoveryService).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
+            TestSettings.CallPrivate(service, "OnStop");
             Assert.InRange(stopwatch.Elapsed.TotalSeconds, 3, 10);
 
             LastServiceBackupErrorHelper.ClearLastError();
