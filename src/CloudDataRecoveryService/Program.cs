@@ -10,10 +10,9 @@ namespace CloudDataRecoveryService
     {
         static void Main()
         {
-            var processId = System.Diagnostics.Process.GetCurrentProcess();
-            var priorityClass = processId.PriorityClass;
+            var currentProcess = System.Diagnostics.Process.GetCurrentProcess();
             // Idle priority lets the backups use the CPU only when other work leaves it free.
-            processId.PriorityClass = System.Diagnostics.ProcessPriorityClass.Idle;
+            currentProcess.PriorityClass = System.Diagnostics.ProcessPriorityClass.Idle;
 
             // The log folder comes from the local database, which is read before the logger
             // exists. A failure here is not logged.
