@@ -1,5 +1,6 @@
 using CloudDataRecoveryService.Common;
 using CloudDataRecoveryService.Helpers;
+using CloudDataRecoveryService.Models.Customers;
 using Serilog;
 using System;
 using System.Linq;
@@ -70,7 +71,7 @@ namespace CloudDataRecoveryService
                     return;
                 }
                 var nextAppItem = localDatabaseModel.Applications
-                .Where(x => x.NextBackupDateTimeUtc.HasValue && x.BackupType.Value != 0)
+                .Where(x => x.NextBackupDateTimeUtc.HasValue && x.BackupType.Value != BackupTypeItem.SUSPENDED)
                 .OrderBy(x => x.NextBackupDateTimeUtc).FirstOrDefault();
 
                 // Likewise when no application has a next date and an active backup type.

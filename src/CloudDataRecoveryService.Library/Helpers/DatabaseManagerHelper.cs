@@ -83,7 +83,7 @@ namespace CloudDataRecoveryService.Helpers
             {
                 // BackupType value 0 means suspended: report success with no next date, so no
                 // schedule is written.
-                if (applicationItem.BackupType.Value == 0)
+                if (applicationItem.BackupType.Value == BackupTypeItem.SUSPENDED)
                 {
                     Log.Information("Backup is suspended => " + applicationItem.LicenseNumber);
                     return new BackupResult() { Success = true, NextBackupDateTimeUtc = null };
