@@ -149,8 +149,6 @@ namespace CloudDataRecoveryService
                 notificationHubHelper = new NotificationHubHelper(timer.ApiKey, timer.LicenseNumber);
                 response = await backupHelper.BackupAsync();
 
-                DateTime? nextBackupDateTimeUtc = response.NextBackupDateTimeUtc;
-
                 // Turning a reported failure into an exception lets the catch below handle it the
                 // same way as a thrown error.
                 if (!response.Success)

@@ -285,8 +285,7 @@ namespace CloudDataRecoveryService.Helpers
                 await BlobHelper.UploadLargeBlobWithRestAPISasPermissionOnBlobContainer(Convert.ToString(apiResponse.Response), blobIdFilename, File.ReadAllBytes(backupZippedFile), applicationItem.LicenseNumber);
 
                 stopwatch.Stop();
-                var timeSpan = stopwatch.Elapsed;
-                Log.Logger.Information($"Uploaded file {filename} in {timeSpan.TotalMinutes} minutes");
+                Log.Logger.Information($"Uploaded file {filename} in {stopwatch.Elapsed.TotalMinutes} minutes");
 
                 // The level and database list are stored with the blob so that a restore can
                 // request the matching files.
