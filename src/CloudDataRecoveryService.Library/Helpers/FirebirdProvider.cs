@@ -102,7 +102,7 @@ namespace CloudDataRecoveryService.Helpers
             // https://it.sc-yen.com/tabelle_codifica.html
             StringBuilder sb = new StringBuilder();
 
-            List<string> code032_047 = new List<string>() { "!", "$", "%", "&", "@", "(", ")", "+", ",", "-", ".", ";", "[", "]", "^", "_", "{", "}", "~" };
+            List<string> code_punctuation = new List<string>() { "!", "$", "%", "&", "@", "(", ")", "+", ",", "-", ".", ";", "[", "]", "^", "_", "{", "}", "~" };
             List<string> code_a = new List<string>() { "à", "á", "â", "ã", "ä", "å", "À", "Á", "Ã", "Â", "Ä", "Å", "@" };
             List<string> code_e = new List<string>() { "è", "é", "ê", "ë", "È", "É", "Ê", "Ë", "æ", "Æ", "€" };
             List<string> code_i = new List<string>() { "ì", "í", "î", "ï", "Ì", "Í", "Î", "Ï" };
@@ -113,7 +113,7 @@ namespace CloudDataRecoveryService.Helpers
             List<string> code_s = new List<string>() { "š", "Š" };
             List<string> code_y = new List<string>() { "ý", "ÿ", "Ý", "Ÿ" };
             List<string> code_z = new List<string>() { "ž", "Ž" };
-            List<string> code_veryc = new List<string>() { "\"", "‘", "’", "‚", "“", "”", "„", "´", "`" };
+            List<string> code_quotes = new List<string>() { "\"", "‘", "’", "‚", "“", "”", "„", "´", "`" };
 
             // ToUpper uses the current culture.
             name = name.ToUpper();
@@ -126,7 +126,7 @@ namespace CloudDataRecoveryService.Helpers
                     continue;
                 }
 
-                if (code032_047.Contains(chr.ToString()))
+                if (code_punctuation.Contains(chr.ToString()))
                 {
                     // punctuation
                     sb.Append(chr);
@@ -203,7 +203,7 @@ namespace CloudDataRecoveryService.Helpers
                     continue;
                 }
 
-                if (code_veryc.Contains(chr.ToString()))
+                if (code_quotes.Contains(chr.ToString()))
                 {
                     // " ‘ ’ ‚ “ ” „ ´ `
                     sb.Append('\'');
